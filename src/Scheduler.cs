@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Linq;
 
 using Torritix.Services.PHome.Log;
@@ -31,6 +32,7 @@ namespace Torritix.Services.PHome.Scheduler
 
         private static string JobStoreType = "Quartz.Impl.AdoJobStore.JobStoreTX, Quartz";
         private static string UseProperties = "false";
+        private static string SerializerType = "binary";
         
         private static string DataSource = "default";
         private static string TablePrefix = "QRTZ_";
@@ -40,8 +42,8 @@ namespace Torritix.Services.PHome.Scheduler
         /// The database sits next to the executable, so schedules persist across restarts only if
         /// that folder is writable.
         /// </summary>
-        private static string DataSourceConnectionString = "Data Source=" + System.Windows.Forms.Application.StartupPath + "\\Quartz.s3db";
-        private static string DataSourceProvider = "SQLite-10";
+        private static string DataSourceConnectionString = "Data Source=" + Path.Combine(System.Windows.Forms.Application.StartupPath, "Quartz.s3db");
+        private static string DataSourceProvider = "SQLite";
 
         public static string JobGroupName = "PHOMEJobGroupName";
         /// <summary>
@@ -71,6 +73,7 @@ namespace Torritix.Services.PHome.Scheduler
             properties["quartz.scheduler.instanceId"] = SchedulerInstanceId;
             properties["quartz.jobStore.type"] = JobStoreType;
             properties["quartz.jobStore.useProperties"] = UseProperties;
+            properties["quartz.serializer.type"] = SerializerType;
             properties["quartz.jobStore.dataSource"] = DataSource;
             properties["quartz.jobStore.tablePrefix"] = TablePrefix;
             properties["quartz.jobStore.lockHandler.type"] = LockHandlerType;
@@ -82,14 +85,14 @@ namespace Torritix.Services.PHome.Scheduler
             properties["quartz.dataSource.default.provider"] = DataSourceProvider;
             StdSchedulerFactory factory = new StdSchedulerFactory();
             factory.Initialize(properties);
-            m_Scheduler = factory.GetScheduler();
+            m_Scheduler = factory.GetScheduler().GetAwaiter().GetResult();
         }
 
         public void Start()
         {
             if (!m_Scheduler.IsStarted)
             {
-                m_Scheduler.Start();
+                m_Scheduler.Start().GetAwaiter().GetResult();
             }
         }
 
@@ -98,14 +101,14 @@ namespace Torritix.Services.PHome.Scheduler
             if (!m_Scheduler.IsShutdown)
             {
                 // false means shutdown does not wait for running jobs to finish.
-                m_Scheduler.Shutdown(false);
+                m_Scheduler.Shutdown(false).GetAwaiter().GetResult();
             }
         }
 
         public List<string> GetJobNames()
         {
             List<string> jobNames = new List<string>();
-            List<JobKey> jobKeys = m_Scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(JobGroupName)).ToList();
+            List<JobKey> jobKeys = m_Scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(JobGroupName)).GetAwaiter().GetResult().ToList();
             foreach (var key in jobKeys)
             {
                 jobNames.Add(key.Name);
@@ -118,7 +121,7 @@ namespace Torritix.Services.PHome.Scheduler
             List<string> triggerNames = new List<string>();
             // Triggers are never given a group when created, so the lookup here uses the job group
             // name. Trigger names are found under it only if the trigger group matches.
-            List<TriggerKey> triggerKeys = m_Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals(JobGroupName)).ToList();
+            List<TriggerKey> triggerKeys = m_Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals(JobGroupName)).GetAwaiter().GetResult().ToList();
             foreach (var key in triggerKeys)
             {
                 triggerNames.Add(key.Name);
@@ -128,18 +131,18 @@ namespace Torritix.Services.PHome.Scheduler
 
         public bool DeleteTask(string jobName)
         {
-            return m_Scheduler.DeleteJob(new JobKey(jobName, JobGroupName));
+            return m_Scheduler.DeleteJob(new JobKey(jobName, JobGroupName)).GetAwaiter().GetResult();
         }
 
         public bool UnscheduleTask(string triggerName)
         {
             // Same group rule as GetTriggerNames: the trigger is addressed in JobGroupName.
-            return m_Scheduler.UnscheduleJob(new TriggerKey(triggerName, JobGroupName));
+            return m_Scheduler.UnscheduleJob(new TriggerKey(triggerName, JobGroupName)).GetAwaiter().GetResult();
         }
 
         public string ScheduleTask(JobDetailImpl task, ITrigger trigger)
         {
-            m_Scheduler.ScheduleJob(task, trigger);
+            m_Scheduler.ScheduleJob(task, trigger).GetAwaiter().GetResult();
             return trigger.Key.Name;
         }
 
@@ -149,7 +152,7 @@ namespace Torritix.Services.PHome.Scheduler
         /// </summary>
         public int GetScheduledTaskCount()
         {
-            var jobCount = m_Scheduler.GetJobGroupNames().Where(j => j.Equals(JobGroupName)).Count();
+            var jobCount = m_Scheduler.GetJobGroupNames().GetAwaiter().GetResult().Where(j => j.Equals(JobGroupName)).Count();
             return jobCount;
         }
 

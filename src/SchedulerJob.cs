@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 using Torritix.Services.PHome.Log;
 
@@ -16,7 +17,7 @@ namespace Torritix.Services.PHome.Scheduler
     [Serializable]
     public class SchedulerJob: IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -34,6 +35,7 @@ namespace Torritix.Services.PHome.Scheduler
                 // message is still appended to it.
                 throw new JobExecutionException(jobEx);
             }
+            return Task.CompletedTask;
         }
     }
 }
