@@ -206,7 +206,7 @@ namespace Torritix.Services.PHome.Scheduler
         }
 
         /// <summary>
-        /// startTimeUTC must be in UTC. If it is null, the trigger keeps its default start time.
+        /// startTimeUTC must be in UTC. If it is null, the trigger starts now.
         /// </summary>
         public string ScheduleTask(ISchedulerJob job, DateTime? startTimeUTC, int repeatCount, double repeatIntervalInSecs, string taskName, string triggerName, bool isUniqueName)
         {

@@ -119,8 +119,7 @@ namespace Torritix.Services.PHome.Scheduler
         public List<string> GetTriggerNames()
         {
             List<string> triggerNames = new List<string>();
-            // Triggers are never given a group when created, so the lookup here uses the job group
-            // name. Trigger names are found under it only if the trigger group matches.
+            // Every trigger is created in JobGroupName, so that is the group looked up here.
             List<TriggerKey> triggerKeys = m_Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals(JobGroupName)).GetAwaiter().GetResult().ToList();
             foreach (var key in triggerKeys)
             {
@@ -147,12 +146,11 @@ namespace Torritix.Services.PHome.Scheduler
         }
 
         /// <summary>
-        /// Counts group names equal to JobGroupName, so the result is only ever 0 or 1, not the
-        /// number of jobs.
+        /// The number of tasks scheduled in JobGroupName.
         /// </summary>
         public int GetScheduledTaskCount()
         {
-            var jobCount = m_Scheduler.GetJobGroupNames().GetAwaiter().GetResult().Where(j => j.Equals(JobGroupName)).Count();
+            var jobCount = m_Scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(JobGroupName)).GetAwaiter().GetResult().Count;
             return jobCount;
         }
 
@@ -174,6 +172,7 @@ namespace Torritix.Services.PHome.Scheduler
         {
             SimpleTriggerImpl trigger = new SimpleTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             // After a misfire, the trigger skips to the next scheduled slot, and the missed
             // firings are dropped from the remaining count.
             trigger.MisfireInstruction = MisfireInstruction.SimpleTrigger.RescheduleNextWithRemainingCount;
@@ -185,6 +184,7 @@ namespace Torritix.Services.PHome.Scheduler
         {
             SimpleTriggerImpl trigger = new SimpleTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             trigger.MisfireInstruction = MisfireInstruction.SimpleTrigger.RescheduleNextWithRemainingCount;       
             // Example: 0, 0, 90 starts 90 seconds from now.
             trigger.StartTimeUtc = DateTime.UtcNow + TimeSpan.FromHours(startAfterHour) + TimeSpan.FromMinutes(startAfterMins) + TimeSpan.FromSeconds(startAfterSecs);
@@ -195,6 +195,7 @@ namespace Torritix.Services.PHome.Scheduler
         {
             SimpleTriggerImpl trigger = new SimpleTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             trigger.MisfireInstruction = MisfireInstruction.SimpleTrigger.RescheduleNextWithRemainingCount;
             if (repeatInterval > 0)
             {
@@ -217,6 +218,7 @@ namespace Torritix.Services.PHome.Scheduler
         {
             SimpleTriggerImpl trigger = new SimpleTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             trigger.StartTimeUtc = DateTime.UtcNow;            
             trigger.MisfireInstruction = MisfireInstruction.SimpleTrigger.RescheduleNextWithRemainingCount;         
             if (repeatIntervalInSecs > 0)
@@ -238,13 +240,10 @@ namespace Torritix.Services.PHome.Scheduler
         {
             SimpleTriggerImpl trigger = new SimpleTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             trigger.MisfireInstruction = MisfireInstruction.SimpleTrigger.RescheduleNextWithRemainingCount;
-            // With no start time, the trigger keeps its default start, which in Quartz is the
-            // current time.
-            if (startTime != null)
-            {
-                trigger.StartTimeUtc = startTime.Value;
-            }
+            // With no start time, the trigger starts now.
+            trigger.StartTimeUtc = startTime ?? DateTime.UtcNow;
             if (repeatIntervalInSecs > 0)
             {
                 trigger.RepeatInterval = TimeSpan.FromSeconds(repeatIntervalInSecs);
@@ -264,11 +263,9 @@ namespace Torritix.Services.PHome.Scheduler
         {
             SimpleTriggerImpl trigger = new SimpleTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             trigger.MisfireInstruction = MisfireInstruction.SimpleTrigger.RescheduleNextWithRemainingCount;
-            if (startTime != null)
-            {
-                trigger.StartTimeUtc = startTime.Value;
-            }
+            trigger.StartTimeUtc = startTime ?? DateTime.UtcNow;
             trigger.EndTimeUtc = endTime;
             if (repeatIntervalInSecs > 0)
             {
@@ -289,6 +286,7 @@ namespace Torritix.Services.PHome.Scheduler
         {
             CronTriggerImpl trigger = new CronTriggerImpl();
             trigger.Name = key;
+            trigger.Group = JobGroupName;
             trigger.CronExpressionString = cronSchedule;
             // After a misfire, the trigger fires once right away, then resumes the cron schedule.
             trigger.MisfireInstruction = MisfireInstruction.CronTrigger.FireOnceNow; 
