@@ -98,7 +98,15 @@ namespace Torritix.Services.PHome.Scheduler.Tests
         private static string ReadLog()
         {
             string path = Path.Combine(Application.StartupPath, "PHome.log");
-            return File.Exists(path) ? File.ReadAllText(path) : "";
+            if (!File.Exists(path))
+            {
+                return "";
+            }
+            // Shared for writing, so that a job logging meanwhile is not refused.
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         [Fact]
