@@ -110,8 +110,8 @@ namespace Torritix.Services.PHome.Scheduler
 
         /// <summary>
         /// With isUniqueName set, the caller's names are used as given, and both must be non-null.
-        /// Otherwise the task key is the job name plus a timestamp, and the trigger key adds a
-        /// prefix and a random number. The return value is the trigger key, which UnscheduleTask
+        /// Otherwise the task key is the job name plus a timestamp and a random number, and the
+        /// trigger key adds a prefix. The return value is the trigger key, which UnscheduleTask
         /// needs.
         /// </summary>
         public string ScheduleTask(ISchedulerJob job, string taskName, string triggerName, bool isUniqueName)
@@ -131,11 +131,9 @@ namespace Torritix.Services.PHome.Scheduler
                 }
                 else
                 {
-                    // Two tasks of the same job scheduled within the same 0.1 ms tick get the same
-                    // task key.
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.SimpleTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.SimpleTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);
@@ -183,8 +181,8 @@ namespace Torritix.Services.PHome.Scheduler
                 else
                 {
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.SimpleTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.SimpleTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);
@@ -226,8 +224,8 @@ namespace Torritix.Services.PHome.Scheduler
                 else
                 {
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.SimpleTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.SimpleTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);
@@ -270,8 +268,8 @@ namespace Torritix.Services.PHome.Scheduler
                 else
                 {
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.SimpleTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.SimpleTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);
@@ -313,8 +311,8 @@ namespace Torritix.Services.PHome.Scheduler
                 else
                 {
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.SimpleTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.SimpleTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);
@@ -358,8 +356,8 @@ namespace Torritix.Services.PHome.Scheduler
                 else
                 {
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.SimpleTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.SimpleTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);
@@ -402,8 +400,8 @@ namespace Torritix.Services.PHome.Scheduler
                 else
                 {
                     var timestamp = GetTimestamp(DateTime.Now);
-                    taskKey = job.GetName() + timestamp;
-                    triggerKey = Scheduler.CronTriggerName + taskKey + GenerateRandomNumber();
+                    taskKey = job.GetName() + timestamp + GenerateRandomNumber();
+                    triggerKey = Scheduler.CronTriggerName + taskKey;
                 }
 
                 var task = Scheduler.CreateTaskDetail(job, taskKey, m_JobType);

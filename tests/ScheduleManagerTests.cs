@@ -193,8 +193,8 @@ namespace Torritix.Services.PHome.Scheduler.Tests
         {
             string triggerKey = m_Manager.ScheduleTask(new RecordingJob("Generated"), 1, 0, 0);
             string taskName = m_Manager.GetJobNames().Single(name => name.StartsWith("Generated"));
-            Assert.Matches("^Generated[0-9]{18}$", taskName);
-            Assert.Matches("^" + Scheduler.SimpleTriggerName + taskName + "[0-9]+$", triggerKey);
+            Assert.Matches("^Generated[0-9]{18}[0-9]+$", taskName);
+            Assert.Equal(Scheduler.SimpleTriggerName + taskName, triggerKey);
 
             string cronKey = m_Manager.ScheduleTask(new RecordingJob("GeneratedCron"), "0 0 0 * * ?");
             Assert.StartsWith(Scheduler.CronTriggerName + "GeneratedCron", cronKey);
