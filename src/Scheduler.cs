@@ -202,8 +202,7 @@ namespace Torritix.Services.PHome.Scheduler
                 trigger.RepeatInterval = TimeSpan.FromSeconds(repeatInterval);
                 if (repeatCount <= 0)
                 {
-                    // -1 means repeat indefinitely in Quartz.
-                    trigger.RepeatCount = -1;
+                    trigger.RepeatCount = SimpleTriggerImpl.RepeatIndefinitely;
                 }
                 else
                 {
@@ -226,7 +225,7 @@ namespace Torritix.Services.PHome.Scheduler
                 trigger.RepeatInterval = TimeSpan.FromSeconds(repeatIntervalInSecs);
                 if (repeatCount <= 0)
                 {
-                    trigger.RepeatCount = -1;
+                    trigger.RepeatCount = SimpleTriggerImpl.RepeatIndefinitely;
                 }
                 else
                 {
@@ -249,7 +248,7 @@ namespace Torritix.Services.PHome.Scheduler
                 trigger.RepeatInterval = TimeSpan.FromSeconds(repeatIntervalInSecs);
                 if (repeatCount <= 0)
                 {
-                    trigger.RepeatCount = -1;
+                    trigger.RepeatCount = SimpleTriggerImpl.RepeatIndefinitely;
                 }
                 else
                 {
@@ -272,7 +271,7 @@ namespace Torritix.Services.PHome.Scheduler
                 trigger.RepeatInterval = TimeSpan.FromSeconds(repeatIntervalInSecs);
                 if (repeatCount <= 0)
                 {
-                    trigger.RepeatCount = -1;
+                    trigger.RepeatCount = SimpleTriggerImpl.RepeatIndefinitely;
                 }
                 else
                 {

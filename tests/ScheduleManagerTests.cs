@@ -10,6 +10,7 @@ using Torritix.Services.PHome.Scheduler;
 
 using Quartz;
 using Quartz.Impl;
+using Quartz.Impl.Triggers;
 using Xunit;
 
 namespace Torritix.Services.PHome.Scheduler.Tests
@@ -143,13 +144,13 @@ namespace Torritix.Services.PHome.Scheduler.Tests
         public void RepeatRulesGiveOneFiringOrForever()
         {
             Assert.Equal(0, Scheduler.CreateTrigger("one", 5, 0).RepeatCount);
-            Assert.Equal(-1, Scheduler.CreateTrigger("forever", 0, 1).RepeatCount);
+            Assert.Equal(SimpleTriggerImpl.RepeatIndefinitely, Scheduler.CreateTrigger("forever", 0, 1).RepeatCount);
             Assert.Equal(0, Scheduler.CreateTrigger("one", 0, 0, 0, 5, 0).RepeatCount);
-            Assert.Equal(-1, Scheduler.CreateTrigger("forever", 0, 0, 0, 0, 1).RepeatCount);
+            Assert.Equal(SimpleTriggerImpl.RepeatIndefinitely, Scheduler.CreateTrigger("forever", 0, 0, 0, 0, 1).RepeatCount);
             Assert.Equal(0, Scheduler.CreateTrigger("one", (DateTime?)null, 5, 0).RepeatCount);
-            Assert.Equal(-1, Scheduler.CreateTrigger("forever", (DateTime?)null, 0, 1).RepeatCount);
+            Assert.Equal(SimpleTriggerImpl.RepeatIndefinitely, Scheduler.CreateTrigger("forever", (DateTime?)null, 0, 1).RepeatCount);
             Assert.Equal(0, Scheduler.CreateTrigger("one", null, null, 5, 0).RepeatCount);
-            Assert.Equal(-1, Scheduler.CreateTrigger("forever", null, null, 0, 1).RepeatCount);
+            Assert.Equal(SimpleTriggerImpl.RepeatIndefinitely, Scheduler.CreateTrigger("forever", null, null, 0, 1).RepeatCount);
         }
 
         [Fact]
