@@ -80,9 +80,9 @@ namespace Torritix.Services.PHome.Scheduler
         /// The argument is passed to Scheduler.UnscheduleTask as a trigger name, so callers must
         /// pass the trigger key that ScheduleTask returned, not the task name.
         /// </summary>
-        public bool UnscheduleTask(string jobName)
+        public bool UnscheduleTask(string triggerName)
         {
-            return m_Scheduler.UnscheduleTask(jobName);
+            return m_Scheduler.UnscheduleTask(triggerName);
         }
 
         /// <summary>
