@@ -150,8 +150,7 @@ namespace Torritix.Services.PHome.Scheduler
         /// </summary>
         public int GetScheduledTaskCount()
         {
-            var jobCount = m_Scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(JobGroupName)).GetAwaiter().GetResult().Count;
-            return jobCount;
+            return m_Scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals(JobGroupName)).GetAwaiter().GetResult().Count;
         }
 
         /// <summary>
